@@ -7,6 +7,10 @@ namespace RuneChart.Core
     {
         Trader,
         Boss,
+        Dungeon,
+        Village,
+        Runestone,
+        Resource,
     }
 
     internal readonly struct LocationInfo
