@@ -271,7 +271,7 @@ public sealed class ZNet
 
     private static void Send(ZNetPeer peer, string line) => ((ZSocket)peer.m_socket).Send(line);
 
-    private static long NewId() => (long)(new System.Random().NextDouble() * long.MaxValue) | 1L;
+    internal static long NewId() => (long)(new System.Random().NextDouble() * long.MaxValue) | 1L;
 
     private static float Float(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 
@@ -321,7 +321,7 @@ public sealed class ZRoutedRpc
         instance = this;
         if (server)
         {
-            m_id = (long)(new System.Random().NextDouble() * long.MaxValue) | 1L;
+            m_id = ZNet.NewId();
             m_serverId = m_id;
         }
     }
