@@ -70,7 +70,7 @@ public sealed class WorldGenerator
     public Heightmap.Biome GetBiome(Vector3 point)
     {
         float height = GetHeight(point.x, point.z);
-        if (height < ZoneSystemWater)
+        if (height < WaterLevel)
             return Heightmap.Biome.Ocean;
         if (height > 120f)
             return Heightmap.Biome.Mountain;
@@ -87,7 +87,8 @@ public sealed class WorldGenerator
         return point.z > 0f ? Heightmap.Biome.DeepNorth : Heightmap.Biome.AshLands;
     }
 
-    private const float ZoneSystemWater = 30f;
+    /// <summary>Sea level in metres, which ZoneSystem reports too.</summary>
+    public const float WaterLevel = 30f;
 
     /// <summary>Smooth value noise of three octaves, between about -1 and 1.</summary>
     private float Noise(float x, float z)
@@ -133,7 +134,7 @@ public sealed class WorldGenerator
 public sealed class ZoneSystem
 {
     public static ZoneSystem instance;
-    public float m_waterLevel = 30f;
+    public float m_waterLevel = WorldGenerator.WaterLevel;
     private readonly List<LocationInstance> m_locationInstances = new List<LocationInstance>();
     private readonly List<string> m_globalKeys = new List<string>();
 
