@@ -57,7 +57,7 @@ namespace RuneChart.Core
             _queue.Enqueue(job);
             // If Drain already claimed the job, the CAS fails and the caller waits on past the
             // timeout until the work finishes.
-            if (!completion.Task.Wait(_timeout) && Interlocked.CompareExchange(ref job.State, Abandoned, Pending) == Pending)
+            if (Task.WaitAny(new Task[] { completion.Task }, _timeout) < 0 && Interlocked.CompareExchange(ref job.State, Abandoned, Pending) == Pending)
                 throw new TimeoutException("The game did not answer in time.");
             return completion.Task.GetAwaiter().GetResult();
         }

@@ -17,7 +17,7 @@ internal sealed class Stats
     private const int MaxEventsPerWindow = 20;
     private const float WindowSeconds = 10f;
 
-    /// <summary>Damage events arrive per hit; only the first in this window counts.</summary>
+    /// <summary>Damage events arrive per hit; only the first counts until this long passes without a report.</summary>
     private const float SameBossSeconds = 30f;
 
     private readonly RuneChartService _app;
@@ -25,7 +25,7 @@ internal sealed class Stats
     private readonly StatsStore _store = new StatsStore();
     private readonly Dictionary<long, (float Window, int Count)> _rate = new Dictionary<long, (float, int)>();
 
-    /// <summary>When each boss last earned a credit somewhere on the server.</summary>
+    /// <summary>When each boss was last reported somewhere on the server.</summary>
     private readonly Dictionary<string, float> _lastBoss = new Dictionary<string, float>(StringComparer.Ordinal);
 
     public Stats(RuneChartService app, string path)
@@ -86,10 +86,10 @@ internal sealed class Stats
         }
     }
 
-    /// <summary>Used when this process is both client and server (a listen-server game).</summary>
+    /// <summary>Used when this process is both client and server (a listen-server game); the sender is the local player.</summary>
     public void HandleLocal(string payload)
     {
-        this.Handle(null, payload);
+        this.Handle(Player.m_localPlayer?.GetPlayerName(), payload);
     }
 
     private void OnEvent(long sender, string payload)
@@ -147,12 +147,14 @@ internal sealed class Stats
             case "boss":
                 {
                     // Damage events fire per hit, so a fight yields many of these; count it once per fight.
+                    // The window runs from the boss's last report, so a fight with hits throughout stays one fight.
                     float now = UnityEngine.Time.unscaledTime;
-                    if (this._lastBoss.TryGetValue(evt.Name, out float previous) && now - previous < SameBossSeconds)
+                    bool sameFight = this._lastBoss.TryGetValue(evt.Name, out float previous) && now - previous < SameBossSeconds;
+                    this._lastBoss[evt.Name] = now;
+                    if (sameFight)
                     {
                         return;
                     }
-                    this._lastBoss[evt.Name] = now;
                     List<string> near = StatsEvent.PlayersNear(this._app.State.Players, evt.X, evt.Z, BossRadius);
                     lock (this._app.Sync)
                     {

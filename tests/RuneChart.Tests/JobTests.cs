@@ -142,6 +142,25 @@ namespace RuneChart.Tests
                 var row = Items(_server.Get("/api/leaderboard", _server.PlayerToken), "players").FirstOrDefault(p => (string)p["name"] == "Hunter");
                 return row != null && (double)row["deaths"] == 1 && (double)row["kills"] == 2 && ((List<object>)row["bosses"]).Contains("Moder");
             });
+
+            // The host of a listen server has its own death handed to the local handler.
+            var host = new UnityEngine.GameObject("host").AddComponent<Player>();
+            host.m_name = "Host";
+            Player.m_localPlayer = host;
+            host.Damage(new HitData(null, 10000f));
+            Player.m_localPlayer = null;
+            Assert.Contains(Items(_server.Get("/api/leaderboard", _server.PlayerToken), "players"), p => (string)p["name"] == "Host" && (double)p["deaths"] == 1);
+
+            // Reports of one boss that keep coming less than 30 s apart are one fight, credited once.
+            foreach (int pause in new[] { 25, 7 })
+            {
+                client.Type("kill boss Bonemass");
+                System.Threading.Thread.Sleep(pause * 1000);
+            }
+            client.Type("kill boss Bonemass");
+            ServerFixture.Eventually(() => (double)Items(_server.Get("/api/leaderboard", _server.PlayerToken), "players").First(p => (string)p["name"] == "Hunter")["bossKills"] == 2);
+            System.Threading.Thread.Sleep(1000);
+            Assert.Equal(2.0, Items(_server.Get("/api/leaderboard", _server.PlayerToken), "players").First(p => (string)p["name"] == "Hunter")["bossKills"]);
         }
 
         [Fact]

@@ -327,7 +327,7 @@ namespace RuneChart.Tests
             var worker = System.Threading.Tasks.Task.Run(() => main.Run<int>(() => throw new InvalidOperationException("boom")));
             while (main.PendingCount == 0) System.Threading.Thread.Sleep(5);
             main.Drain();
-            Assert.Equal("boom", Assert.Throws<AggregateException>(() => worker.Wait()).GetBaseException().Message);
+            Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => worker.Wait()).InnerException);
         }
     }
 }
