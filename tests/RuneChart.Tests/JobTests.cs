@@ -134,12 +134,14 @@ namespace RuneChart.Tests
         public void LeaderboardCountsDeathsKillsAndBosses()
         {
             using var client = _server.Join("Hunter");
+            Dictionary<string, object> Row(string name) =>
+                Items(_server.Get("/api/leaderboard", _server.PlayerToken), "players").FirstOrDefault(p => (string)p["name"] == name);
             client.Type("die");
             client.Type("kill creature");
             client.Type("kill boss Moder");
             ServerFixture.Eventually(() =>
             {
-                var row = Items(_server.Get("/api/leaderboard", _server.PlayerToken), "players").FirstOrDefault(p => (string)p["name"] == "Hunter");
+                var row = Row("Hunter");
                 return row != null && (double)row["deaths"] == 1 && (double)row["kills"] == 2 && ((List<object>)row["bosses"]).Contains("Moder");
             });
 
@@ -149,18 +151,15 @@ namespace RuneChart.Tests
             Player.m_localPlayer = host;
             host.Damage(new HitData(null, 10000f));
             Player.m_localPlayer = null;
-            Assert.Contains(Items(_server.Get("/api/leaderboard", _server.PlayerToken), "players"), p => (string)p["name"] == "Host" && (double)p["deaths"] == 1);
+            Assert.Equal(1.0, Row("Host")["deaths"]);
 
             // Reports of one boss that keep coming less than 30 s apart are one fight, credited once.
-            foreach (int pause in new[] { 25, 7 })
+            foreach (int pause in new[] { 25, 7, 1 })
             {
                 client.Type("kill boss Bonemass");
                 System.Threading.Thread.Sleep(pause * 1000);
             }
-            client.Type("kill boss Bonemass");
-            ServerFixture.Eventually(() => (double)Items(_server.Get("/api/leaderboard", _server.PlayerToken), "players").First(p => (string)p["name"] == "Hunter")["bossKills"] == 2);
-            System.Threading.Thread.Sleep(1000);
-            Assert.Equal(2.0, Items(_server.Get("/api/leaderboard", _server.PlayerToken), "players").First(p => (string)p["name"] == "Hunter")["bossKills"]);
+            Assert.Equal(2.0, Row("Hunter")["bossKills"]);
         }
 
         [Fact]
