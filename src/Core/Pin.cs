@@ -34,14 +34,14 @@ namespace RuneChart.Core
         public const int MaxPins = 500;
         public const int MaxLabelLength = 60;
 
-        private readonly System.Collections.Generic.List<Pin> _pins = new System.Collections.Generic.List<Pin>();
+        private readonly List<Pin> _pins = new List<Pin>();
 
         /// <summary>
         /// Role.None gets an empty list. Players never see AdminOnly pins.
         /// </summary>
         public IReadOnlyList<Pin> VisibleTo(Role role)
         {
-            var visible = new System.Collections.Generic.List<Pin>(_pins.Count);
+            var visible = new List<Pin>(_pins.Count);
             foreach (Pin pin in _pins)
             {
                 if (role == Role.Admin || (role == Role.Player && !pin.AdminOnly))
@@ -64,7 +64,7 @@ namespace RuneChart.Core
                 throw new InvalidOperationException($"At most {MaxPins} pins.");
             var pin = new Pin
             {
-                Id = System.Guid.NewGuid().ToString("N").Substring(0, 12),
+                Id = Guid.NewGuid().ToString("N").Substring(0, 12),
                 X = x,
                 Z = z,
                 Label = CleanLabel(label),
@@ -101,7 +101,7 @@ namespace RuneChart.Core
 
         public string Save()
         {
-            var list = new System.Collections.Generic.List<object>(_pins.Count);
+            var list = new List<object>(_pins.Count);
             foreach (Pin pin in _pins)
             {
                 list.Add(new Dictionary<string, object>
@@ -124,9 +124,9 @@ namespace RuneChart.Core
             // Clears first, so input that does not parse leaves the store empty.
             _pins.Clear();
             var root = Json.Parse(json) as Dictionary<string, object>;
-            if (root == null || !root.TryGetValue("pins", out object value) || value as System.Collections.Generic.List<object> == null)
+            if (root == null || !root.TryGetValue("pins", out object value) || !(value is List<object> items))
                 return;
-            foreach (object item in (System.Collections.Generic.List<object>)value)
+            foreach (object item in items)
             {
                 if (!(item is Dictionary<string, object> entry) || _pins.Count >= MaxPins)
                     continue;
@@ -137,7 +137,7 @@ namespace RuneChart.Core
                     Z = (float)GetNumber(entry, "z"),
                     Label = CleanLabel(GetString(entry, "label")),
                     Icon = CleanIcon(GetString(entry, "icon")),
-                    AdminOnly = entry.TryGetValue("adminOnly", out object pinAdminOnly) && pinAdminOnly as bool? == true,
+                    AdminOnly = entry.TryGetValue("adminOnly", out object pinAdminOnly) && pinAdminOnly is true,
                     OwnerHash = GetString(entry, "owner"),
                     CreatedUtc = (long)GetNumber(entry, "created"),
                 };
@@ -167,7 +167,7 @@ namespace RuneChart.Core
         {
             // Trims first, then removes control characters, then cuts to 60 characters.
             string text = (label ?? string.Empty).Trim();
-            var builder = new System.Text.StringBuilder(text.Length);
+            var builder = new StringBuilder(text.Length);
             foreach (char c in text)
             {
                 if (!char.IsControl(c))
@@ -180,17 +180,17 @@ namespace RuneChart.Core
         private static string CleanIcon(string icon)
         {
             // Unknown or null icons fall back to "flag".
-            return System.Array.IndexOf(Icons, icon) >= 0 ? icon : Icons[0];
+            return Array.IndexOf(Icons, icon) >= 0 ? icon : Icons[0];
         }
 
         private static string HashSecret(string secret)
         {
             if (string.IsNullOrEmpty(secret))
                 return string.Empty;
-            using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
+            using (SHA256 sha = SHA256.Create())
             {
-                byte[] hash = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(secret));
-                var builder = new System.Text.StringBuilder(hash.Length * 2);
+                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(secret));
+                var builder = new StringBuilder(hash.Length * 2);
                 foreach (byte b in hash)
                     builder.Append(b.ToString("x2", CultureInfo.InvariantCulture));
                 return builder.ToString();
@@ -199,7 +199,7 @@ namespace RuneChart.Core
 
         private static string GetString(Dictionary<string, object> map, string key)
         {
-            return map.TryGetValue(key, out object value) && value as string is string text ? text : string.Empty;
+            return map.TryGetValue(key, out object value) && value is string text ? text : string.Empty;
         }
 
         private static double GetNumber(Dictionary<string, object> map, string key)
