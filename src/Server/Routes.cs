@@ -75,7 +75,7 @@ internal sealed class Routes
 
     private void HandleApi(HttpListenerRequest request, HttpListenerResponse response, string path)
     {
-        string token = HttpRules.ExtractToken(request.Url?.Query, request.Headers["X-RuneChart-Token"], request.Headers["Cookie"]);
+        string token = HttpRules.ExtractToken(request.Url?.Query, request.Headers[HttpRules.TokenHeader], request.Headers["Cookie"]);
         Role role = this._app.Auth.Resolve(token);
         // Every /api/ route is gated here; an excluded path is unreachable for its caller.
         if (!RouteAccess.Allows(role, path))
@@ -84,7 +84,7 @@ internal sealed class Routes
         }
 
         string method = request.HttpMethod.ToUpperInvariant();
-        string owner = (request.Headers["X-RuneChart-Owner"] ?? string.Empty).Trim();
+        string owner = (request.Headers[HttpRules.OwnerHeader] ?? string.Empty).Trim();
 
         if (path == "/api/me" && method == "GET")
         {
@@ -108,7 +108,7 @@ internal sealed class Routes
 
         if (path == "/api/leaderboard" && method == "GET")
         {
-            System.Collections.Generic.List<object> board;
+            List<object> board;
             lock (this._app.Sync)
             {
                 if (!RouteAccess.LeaderboardAllowed(role, this._app.Settings))
@@ -266,7 +266,7 @@ internal sealed class Routes
 
         if (path == "/api/admin/log" && method == "GET")
         {
-            System.Collections.Generic.List<object> entries;
+            List<object> entries;
             lock (this._app.Sync)
             {
                 entries = this._app.Console.Recent();
@@ -316,7 +316,7 @@ internal sealed class Routes
             throw new HttpError(413, "Request body too large.");
         }
         // Read through the cap, so a chunked upload (no Content-Length) cannot run away.
-        byte[] bytes = new byte[16385];
+        byte[] bytes = new byte[HttpRules.MaxBodyBytes + 1];
         int length = 0;
         int read;
         while ((read = request.InputStream.Read(bytes, length, bytes.Length - length)) > 0)
