@@ -6,6 +6,7 @@
  * refuses on the ground. It then shows a summary message.
  */
 using RuneChart.Core;
+using RuneChart.Server;
 using UnityEngine;
 
 namespace RuneChart.Client
@@ -19,7 +20,7 @@ namespace RuneChart.Client
             var zrpc = ZRoutedRpc.instance;
             if (zrpc == null || zrpc == _registeredOn)
                 return;
-            zrpc.Register<string, int, int, int>("RuneChart_Give", OnGive);
+            zrpc.Register<string, int, int, int>(GiveService.RpcName, OnGive);
             _registeredOn = zrpc;
         }
 
@@ -38,7 +39,7 @@ namespace RuneChart.Client
             }
             var shared = drop.m_itemData.m_shared;
             // If GiveLogic cannot split the count, the call ends silently and nothing is given.
-            if (!GiveLogic.TrySplitStacks(count, shared.m_maxStackSize, out int[] stacks, out string none))
+            if (!GiveLogic.TrySplitStacks(count, shared.m_maxStackSize, out int[] stacks, out _))
                 return;
             // Clamped to between 1 and the item's maximum quality; a maximum below 1 is treated as
             // 1.

@@ -4,6 +4,7 @@
  * ignores empty text and calls from any peer but the server, and cuts text to 200 characters.
  */
 using RuneChart.Core;
+using RuneChart.Server;
 using UnityEngine;
 
 namespace RuneChart.Client
@@ -17,7 +18,7 @@ namespace RuneChart.Client
             var zrpc = ZRoutedRpc.instance;
             if (zrpc == null || zrpc == _registeredOn || (ZNet.instance != null && ZNet.instance.IsDedicated()))
                 return;
-            zrpc.Register<string>("RuneChart_Message", new System.Action<long, string>(OnMessage));
+            zrpc.Register<string>(AdminConsole.MessageRpc, OnMessage);
             _registeredOn = zrpc;
         }
 
@@ -27,7 +28,7 @@ namespace RuneChart.Client
             Player player = Player.m_localPlayer;
             if (zrpc == null || player == null || sender != GameAccess.GetServerPeerId(zrpc) || string.IsNullOrEmpty(text))
                 return;
-            player.Message(MessageHud.MessageType.Center, text.Length > 200 ? text.Substring(0, 200) : text);
+            player.Message(MessageHud.MessageType.Center, text.Length > AdminCommands.MaxTextLength ? text.Substring(0, AdminCommands.MaxTextLength) : text);
         }
     }
 }

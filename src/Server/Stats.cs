@@ -43,7 +43,7 @@ internal sealed class Stats
         {
             Plugin.Log.LogWarning("Leaderboard could not be loaded (" + exception.Message + "); starting empty.");
         }
-        ZRoutedRpc.instance.Register<string>(RpcName, new Action<long, string>(this.OnEvent));
+        ZRoutedRpc.instance.Register<string>(RpcName, this.OnEvent);
         Local = this;
     }
 
