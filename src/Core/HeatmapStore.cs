@@ -164,7 +164,7 @@ internal sealed class HeatmapStore
         // not checked.
         _players.Clear();
         if (Json.Parse(json) is not Dictionary<string, object?> root ||
-            root.TryGetValue("players", out var playersValue) == false ||
+            !root.TryGetValue("players", out var playersValue) ||
             playersValue is not Dictionary<string, object?> players)
             return;
 

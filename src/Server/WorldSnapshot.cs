@@ -56,16 +56,14 @@ internal sealed class WorldSnapshot
         {
             if (!peer.IsReady() || string.IsNullOrEmpty(peer.m_playerName))
                 continue;
-            {
-                // The character's own position wins over the peer's reference position when it is known.
-                var position = peer.m_refPos;
-                // When ZDOMan.instance is null or the character has no ZDO, the peer's reference
-                // position stays in use.
-                var zdo = ZDOMan.instance?.GetZDO(peer.m_characterID);
-                if (zdo != null)
-                    position = zdo.GetPosition();
-                players.Add(new MapPoint(peer.m_playerName, position.x, position.z, false));
-            }
+            // The character's own position wins over the peer's reference position when it is known.
+            var position = peer.m_refPos;
+            // When ZDOMan.instance is null or the character has no ZDO, the peer's reference
+            // position stays in use.
+            var zdo = ZDOMan.instance?.GetZDO(peer.m_characterID);
+            if (zdo != null)
+                position = zdo.GetPosition();
+            players.Add(new MapPoint(peer.m_playerName, position.x, position.z, false));
         }
 
         var merchants = new List<MapPoint>();
